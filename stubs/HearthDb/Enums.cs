@@ -5,7 +5,6 @@ namespace HearthDb.Enums
     public enum GameType
     {
         GT_UNKNOWN,
-        GT_CASUAL,
         GT_RANKED,
         GT_BATTLEGROUNDS,
         GT_BATTLEGROUNDS_DUO,

@@ -26,9 +26,9 @@ namespace Hearthstone_Deck_Tracker
 
 namespace Hearthstone_Deck_Tracker.Enums
 {
-    public enum Region { UNKNOWN, US, EU, ASIA, CHINA }
+    public enum Region { UNKNOWN, US, EU, ASIA }
 
-    public enum Mode { INVALID, HUB, TOURNAMENT, BACON, GAMEPLAY }
+    public enum Mode { INVALID, HUB, BACON, GAMEPLAY }
 }
 
 namespace Hearthstone_Deck_Tracker.API

@@ -28,7 +28,7 @@ namespace RankBridge.Tests
         }
 
         [Fact]
-        public void FlushOrdersChatsAndCountsWhatItDrops()
+        public async Task FlushOrdersChatsAndCountsWhatItDrops()
         {
             var engine = new RelayEngine(Channel);
             engine.Receive(Chat("viewer-a", 2000, "second"));
@@ -39,9 +39,9 @@ namespace RankBridge.Tests
             var broken = Chat("viewer-b", 1500, "no time"); broken["messageTime"] = "soon";
             engine.Receive(broken);
             engine.Flush(null, 250);
-            Assert.Empty((JArray)engine.Snapshot(Lookup, "").Result["events"]);
+            Assert.Empty((JArray)(await engine.Snapshot(Lookup, ""))["events"]);
             engine.Flush(RankBridge.RelayJs.Now() + 250, 250);
-            var events = (JArray)engine.Snapshot(Lookup, "").Result["events"];
+            var events = (JArray)(await engine.Snapshot(Lookup, ""))["events"];
             Assert.Equal(new[] { "first", "second" }, events.Select(e => (string)e["content"]));
             engine.Receive(Chat("viewer-a", 1800, "late"));
             engine.Flush(RankBridge.RelayJs.Now() + 250, 250);
@@ -54,14 +54,14 @@ namespace RankBridge.Tests
         }
 
         [Fact]
-        public void CursorContinuesAndBadgesJoinTheirSenders()
+        public async Task CursorContinuesAndBadgesJoinTheirSenders()
         {
             var engine = new RelayEngine(Channel);
             engine.Receive(Chat("viewer-a", 1000, "one"));
             engine.Receive(Chat("viewer-b", 1001, "two"));
             engine.Flush(RankBridge.RelayJs.Now() + 250, 250);
             calls.Clear();
-            var page = engine.Snapshot(Lookup, "").Result;
+            var page = await engine.Snapshot(Lookup, "");
             Assert.True((bool)page["reset"]);
             Assert.Single(calls);
             Assert.Equal(new[] { "viewer-a", "viewer-b" }, calls[0]);
@@ -73,10 +73,10 @@ namespace RankBridge.Tests
             Assert.DoesNotContain("\"viewer-a\"", events.ToString());
             engine.Receive(Chat("viewer-b", 1002, "three"));
             engine.Flush(RankBridge.RelayJs.Now() + 250, 250);
-            var next = engine.Snapshot(Lookup, (string)page["cursor"]).Result;
+            var next = await engine.Snapshot(Lookup, (string)page["cursor"]);
             Assert.False((bool)next["reset"]);
             Assert.Equal(new[] { "three" }, ((JArray)next["events"]).Select(e => (string)e["content"]));
-            var other = new RelayEngine(Channel).Snapshot(Lookup, (string)page["cursor"]).Result;
+            var other = await new RelayEngine(Channel).Snapshot(Lookup, (string)page["cursor"]);
             Assert.True((bool)other["reset"]);
         }
     }

@@ -66,6 +66,8 @@ namespace RankBridge.Tests
             return channel;
         }
 
+        static string lastPairing;
+
         // Link account as the settings window's button runs it, the browser's part done here.
         static async Task<string> Pair(string viewer)
         {
@@ -74,6 +76,7 @@ namespace RankBridge.Tests
             var pairing = RelayJs.Random();
             await Browse("https://rankbridge.example/auth/device/start?pairing=" + pairing);
             await DeviceClient.Claim(pairing, HdtReader.AccountId(), HdtReader.Region());
+            lastPairing = pairing;
             return channel;
         }
 
@@ -147,16 +150,23 @@ namespace RankBridge.Tests
             var device = account["devices"].Single();
             Assert.True((bool)device["current"]);
             Assert.Equal((string)account["deviceId"], (string)device["id"]);
+            var e = await Assert.ThrowsAsync<InvalidOperationException>(() => DeviceClient.Claim(lastPairing, "2_5", "US"));
+            Assert.Equal("PAIR_UNKNOWN", e.Message);
         }
 
         [Fact]
         public async Task UploadReachesTheSite()
         {
             await Pair("viewer-upload");
+            // Outside the lobby only medal rows queue, so a lobby capture keeps trying.
+            Assert.False(await DeviceClient.QueueIfPaired(HdtReader.Read("RECHECK"), "BG_SOLO"));
             Assert.True(await Upload());
             Assert.Null(DeviceClient.UploadStatus);
             var account = await DeviceClient.Settings("account", new JObject());
             Assert.Equal(JTokenType.Integer, account["devices"].Single()["lastSeenAt"].Type);
+            HearthMirror.Reflection.Client.AccountId = new HearthMirror.Objects.AccountId { Hi = 3, Lo = 5 };
+            Assert.False(await DeviceClient.QueueIfPaired(HdtReader.Read("RECHECK"), null));
+            Assert.Equal("ACCOUNT_SWITCH_REQUIRES_PAIRING", DeviceClient.UploadStatus);
         }
 
         [Fact]
