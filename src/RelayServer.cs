@@ -42,7 +42,7 @@ namespace RankBridge
         private readonly string admin = RelayJs.Random();
         private readonly string csrf = RelayJs.Random();
         private readonly object gate = new object();
-        private readonly CancellationTokenSource lifetime = new CancellationTokenSource();
+        private CancellationTokenSource lifetime = new CancellationTokenSource();
         private TcpListener listener;
         private Timer flushTimer;
         private int connections;
@@ -172,6 +172,8 @@ namespace RankBridge
         public void Start()
         {
             if (listener != null) { return; }
+            // Stop cancels the lifetime for good, so a restart takes a new one.
+            if (lifetime.IsCancellationRequested) { lifetime = new CancellationTokenSource(); }
             var next = new TcpListener(IPAddress.Loopback, Port);
             // Exclusive use keeps another socket from binding the same loopback port alongside
             // this one.
@@ -196,7 +198,7 @@ namespace RankBridge
                 // Incrementing under gate makes every in-flight task that captured the old
                 // revision discard its result.
                 Interlocked.Increment(ref revision);
-                session?.Stop(); chzzk = null; engine = null; relayToken = "";
+                session?.Stop(); session = null; chzzk = null; engine = null; relayToken = "";
                 relayExpires = 0; siteRetryAt = 0; cache.Clear(); states.Clear();
             }
         }
@@ -301,12 +303,14 @@ namespace RankBridge
         private async Task Accept(TcpListener l)
         {
             // The lifetime token is the only loop exit, because Stop ends at
-            // `listener = null` while the listener object is what keeps binding Port.
-            while (!lifetime.IsCancellationRequested)
+            // `listener = null` while the listener object is what keeps binding Port. The token
+            // is taken once, so a restart's new lifetime does not revive this loop.
+            var alive = lifetime.Token;
+            while (!alive.IsCancellationRequested)
             {
                 TcpClient c;
                 try { c = await l.AcceptTcpClientAsync().ConfigureAwait(false); }
-                catch { if (lifetime.IsCancellationRequested) { break; } continue; }
+                catch { if (alive.IsCancellationRequested) { break; } continue; }
                 // The count is decremented in Serve's finally. A refused connection undoes its own
                 // increment, keeping at most 64 served at once.
                 if (Interlocked.Increment(ref connections) > MaxConnections)

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using RankBridge;
 using Xunit;
@@ -78,7 +79,7 @@ namespace RankBridge.Tests
         }
 
         [Fact]
-        public void APortInUseThrowsAndStopFreesIt()
+        public async Task APortInUseThrowsAndStopFreesItAndStartServesAgain()
         {
             var relay = Started();
             var second = new RelayServer(relay.Port, "https://rankbridge.example", null);
@@ -88,6 +89,11 @@ namespace RankBridge.Tests
             var third = new RelayServer(relay.Port, "https://rankbridge.example", null);
             third.Start();
             Assert.Equal(404, Send(third.Port, "GET", "/nothing").Status);
+            third.Stop();
+            third.Start();
+            var again = Task.Run(() => Send(third.Port, "GET", "/nothing").Status);
+            Assert.Same(again, await Task.WhenAny(again, Task.Delay(5000)));
+            Assert.Equal(404, await again);
             third.Stop();
         }
 
