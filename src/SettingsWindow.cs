@@ -124,7 +124,7 @@ namespace RankBridge
 
             link.Click += async delegate
             {
-                await Run(async delegate { Say("브라우저에서 치지직 로그인을 마치면 자동으로 연결됩니다."); await plugin.Connect(); await LoadAccount(); }, null);
+                await Run(async delegate { Say("브라우저에서 치지직 로그인을 마치면 자동으로 연결됩니다."); await plugin.Connect(); account = await Call("account", new JObject()); RenderAccount(); }, null);
             };
             refresh.Click += async delegate { await LoadAccount(); };
             revoke.Click += async delegate
@@ -144,7 +144,7 @@ namespace RankBridge
                     // After revoking this PC, the local credentials are forgotten and the cached
                     // account is dropped. The render then shows the not-connected text.
                     if (current) { await DeviceClient.Forget(); account = null; RenderAccount(); }
-                    else await LoadAccount();
+                    else { account = await Call("account", new JObject()); RenderAccount(); }
                 }, current ? "이 PC의 연결을 해제했습니다." : "기기 연결을 해제했습니다.");
             };
             deleteButton.Click += async delegate
@@ -211,7 +211,7 @@ namespace RankBridge
                         body["relayLookupConsent"] = true;
                     }
                     await Call("privacy", body);
-                    await LoadAccount();
+                    account = await Call("account", new JObject()); RenderAccount();
                 }, "공개 설정을 저장했습니다. 방송 배지에는 몇 초 안에 반영됩니다.");
             };
             return Stack(
