@@ -289,9 +289,11 @@ namespace RankBridge
                 SessionWire session = new SessionWire(native,
                     (kind, data) => { OnEvent(gen, kind, data); },
                     delegate { if (gen == Gen) Retry(); });
-                // Wire is assigned before Run, so no received packet or failure is dropped.
+                // Wire is assigned before Run, so no received packet or failure is dropped. The
+                // check is repeated under gate, so a Stop or newer attempt either ends this one
+                // here or finds its wire and closes it.
                 native.Wire = session;
-                lock (gate) wire = session;
+                lock (gate) { if (stopped || gen != Gen) return; wire = session; }
                 native.Run(wssUrl);
             }
             catch { if (gen == Gen) Retry(); }
