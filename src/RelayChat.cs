@@ -1,13 +1,4 @@
-using System;
 using System.Collections.Generic;
-
-using Double = System.Double;
-using Exception = System.Exception;
-using DateTime = System.DateTime;
-using DateTimeOffset = System.DateTimeOffset;
-using DateTimeStyles = System.Globalization.DateTimeStyles;
-using CultureInfo = System.Globalization.CultureInfo;
-using List = System.Collections.Generic.List<string>;
 
 namespace RankBridge
 {
@@ -25,9 +16,9 @@ namespace RankBridge
 
         public long MessageTime;
 
-        public System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> Emojis;
+        public List<KeyValuePair<string, string>> Emojis;
 
-        public System.Collections.Generic.List<string> ProfileBadgeImages;
+        public List<string> ProfileBadgeImages;
 
         public int Sequence;
 
