@@ -350,7 +350,7 @@ namespace RankBridge
             {
                 // lastSeenAt is read as Unix epoch milliseconds and shown in local time. A missing
                 // or non-integer value shows the no-record text.
-                string last = d["lastSeenAt"] != null && d["lastSeenAt"].Type == Newtonsoft.Json.Linq.JTokenType.Integer
+                string last = d["lastSeenAt"] != null && d["lastSeenAt"].Type == JTokenType.Integer
                     ? DateTimeOffset.FromUnixTimeMilliseconds((long)d["lastSeenAt"]).LocalDateTime.ToString("yyyy-MM-dd HH:mm")
                     : "기록 없음";
                 // Tag keeps the full device id for revoke. The label shows only its first 8
