@@ -485,7 +485,7 @@ namespace RankBridge
                     // now, so "Retry-After: 120" gives Now() + 120000. With no header the result
                     // is Now(), which never delays a retry.
                     long? retryAt = retry == null ?
-                        (long?)null : retry.Date?.ToUnixTimeMilliseconds();
+                        null : retry.Date?.ToUnixTimeMilliseconds();
                     if (!retryAt.HasValue)
                     {
                         retryAt = Now() + (long)(retry?.Delta?.TotalMilliseconds ?? 0);
