@@ -320,7 +320,7 @@ namespace RankBridge
             }
         }
 
-        private static int IndexOf(byte[] buffer, int count)
+        private static int HeaderEnd(byte[] buffer, int count)
         {
             // The scan starts at 3 so the four-byte lookback stays inside the buffer. It returns
             // the index of the first body byte.
@@ -370,7 +370,7 @@ namespace RankBridge
         private async Task<RelayResponse> Read(NetworkStream stream)
         {
             var buffer = new byte[MaxHeaderBytes]; int count = 0, headerEnd;
-            while ((headerEnd = IndexOf(buffer, count)) < 0)
+            while ((headerEnd = HeaderEnd(buffer, count)) < 0)
             {
                 // A full 16384-byte buffer with no blank line yet is answered with 431 without
                 // reading further.
